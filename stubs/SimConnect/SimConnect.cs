@@ -1,8 +1,15 @@
 // Stand-in for the flight simulator behind its SimConnect client library (Windows-only, and not
-// served by any registry here). It holds only the types and members that the backend calls. For now
-// it behaves as when no simulator runs: the constructor throws, as the real library does then.
+// served by any registry here). It holds only the types and members that the backend calls, and
+// answers from a scenario: a JSON file whose path is in the environment variable SIMCONNECT_STANDIN
+// (see scenario.json beside this file). The file is read anew at each ReceiveMessage. No file means
+// that no simulator is running.
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.Json;
 using System.Threading;
 
 namespace Microsoft.FlightSimulator.SimConnect;
@@ -70,31 +77,126 @@ public sealed class SimConnect : IDisposable
     public event Action<SimConnect, SIMCONNECT_RECV_FLOW_EVENT>? OnRecvFlowEvent;
     public event Action<SimConnect, SIMCONNECT_RECV_SYSTEM_STATE>? OnRecvSystemState;
 
+    private readonly string scenarioPath = Environment.GetEnvironmentVariable("SIMCONNECT_STANDIN") ?? "";
+    // Replies wait here until ReceiveMessage raises them on the caller's thread.
+    private readonly ConcurrentQueue<Action<JsonElement>> replies = new();
+    private readonly Dictionary<uint, List<string>> dataDefinitions = [];
+    private readonly Dictionary<uint, Type> dataStructs = [];
+    private readonly Dictionary<string, uint> systemEvents = [];
+    private bool flowSubscribed;
+    private int eventsSeen;
+    private bool closed;
+
     public SimConnect(string name, IntPtr hWnd, uint userEventWin32, WaitHandle? eventHandle, uint configIndex)
     {
-        // E_FAIL, as the real library throws when no simulator is running.
-        throw new COMException("No simulator is running", unchecked((int)0x80004005));
+        // Entries already in "events" are past; only those added after the connection opened are raised.
+        eventsSeen = Events(ReadScenario()).Count;
     }
 
-    public void AddToDataDefinition(Enum defineId, string datumName, string? unitsName, SIMCONNECT_DATATYPE datumType, float epsilon, uint datumId) { }
+    public void AddToDataDefinition(Enum defineId, string datumName, string? unitsName, SIMCONNECT_DATATYPE datumType, float epsilon, uint datumId) =>
+        (dataDefinitions.TryGetValue(Id(defineId), out var names) ? names : dataDefinitions[Id(defineId)] = []).Add(datumName);
 
-    public void RegisterDataDefineStruct<T>(Enum defineId) { }
+    public void RegisterDataDefineStruct<T>(Enum defineId) => dataStructs[Id(defineId)] = typeof(T);
 
     public void AddToFacilityDefinition(Enum defineId, string fieldName) { }
 
     public void RegisterFacilityDataDefineStruct<T>(SIMCONNECT_FACILITY_DATA_TYPE type) { }
 
-    public void RequestDataOnSimObjectType(Enum requestId, Enum defineId, uint radiusMeters, SIMCONNECT_SIMOBJECT_TYPE type) { }
+    /// <summary>
+    /// Answers with the definition's struct filled from "simvars"; no "simvars", no answer.
+    /// </summary>
+    public void RequestDataOnSimObjectType(Enum requestId, Enum defineId, uint radiusMeters, SIMCONNECT_SIMOBJECT_TYPE type)
+    {
+        var (request, definition) = (Id(requestId), Id(defineId));
+        replies.Enqueue(scenario =>
+        {
+            if (scenario.TryGetProperty("simvars", out var simvars))
+                OnRecvSimobjectDataBytype?.Invoke(this, new()
+                {
+                    dwRequestID = request,
+                    dwData = [Fill(dataStructs[definition], dataDefinitions[definition], simvars)],
+                });
+        });
+    }
 
-    public void RequestSystemState(Enum requestId, string state) { }
+    /// <summary>
+    /// Answers with "systemState"[state]; no answer where that is absent.
+    /// </summary>
+    public void RequestSystemState(Enum requestId, string state)
+    {
+        var request = Id(requestId);
+        replies.Enqueue(scenario =>
+        {
+            if (scenario.TryGetProperty("systemState", out var states) && states.TryGetProperty(state, out var value))
+                OnRecvSystemState?.Invoke(this, new() { dwRequestID = request, dwInteger = value.GetUInt32() });
+        });
+    }
 
     public void RequestFacilityData(Enum defineId, Enum requestId, string icao, string region) { }
 
-    public void SubscribeToSystemEvent(Enum eventId, string systemEventName) { }
+    public void SubscribeToSystemEvent(Enum eventId, string systemEventName) => systemEvents[systemEventName] = Id(eventId);
 
-    public void SubscribeToFlowEvent() { }
+    public void SubscribeToFlowEvent() => flowSubscribed = true;
 
-    public void ReceiveMessage() { }
+    /// <summary>
+    /// Raises the replies queued so far, then each entry added to "events" since the last call.
+    /// </summary>
+    public void ReceiveMessage()
+    {
+        var scenario = ReadScenario();
+        while (replies.TryDequeue(out var reply)) reply(scenario);
+        var events = Events(scenario);
+        var added = events.Skip(eventsSeen).ToList();
+        eventsSeen = events.Count;
+        foreach (var entry in added)
+        {
+            if (entry.TryGetProperty("name", out var name) && systemEvents.TryGetValue(name.GetString()!, out var eventId))
+                OnRecvEvent?.Invoke(this, new() { uEventID = eventId, dwData = entry.TryGetProperty("data", out var data) ? data.GetUInt32() : 0 });
+            else if (entry.TryGetProperty("flow", out var flow) && flowSubscribed)
+                OnRecvFlowEvent?.Invoke(this, new() { FlowEvent = (SIMCONNECT_FLOW_EVENT)flow.GetInt32() });
+            else if (entry.TryGetProperty("exception", out var exception))
+                OnRecvException?.Invoke(this, new() { dwException = exception.GetUInt32() });
+        }
+    }
 
-    public void Dispose() { }
+    public void Dispose()
+    {
+        closed = true;
+        replies.Clear();
+    }
+
+    private JsonElement ReadScenario()
+    {
+        try
+        {
+            if (!closed) return JsonDocument.Parse(File.ReadAllText(scenarioPath)).RootElement;
+        }
+        catch (Exception ex) when (ex is IOException or ArgumentException) { }
+        // E_FAIL, as the real library throws when no simulator is running or it has closed.
+        throw new COMException("No simulator is running", unchecked((int)0x80004005));
+    }
+
+    private static List<JsonElement> Events(JsonElement scenario) =>
+        scenario.TryGetProperty("events", out var events) ? events.EnumerateArray().ToList() : [];
+
+    /// <summary>
+    /// A T whose fields take, in declaration order, the named values in the order of names: numbers
+    /// as the field's number type, strings as strings; a name that values lacks gives 0 or "".
+    /// </summary>
+    private static object Fill(Type type, List<string> names, JsonElement values)
+    {
+        var row = Activator.CreateInstance(type)!;
+        var fields = type.GetFields();
+        for (var i = 0; i < fields.Length && i < names.Count; i++)
+        {
+            JsonElement value = default;
+            var found = values.ValueKind == JsonValueKind.Object && values.TryGetProperty(names[i], out value);
+            fields[i].SetValue(row, fields[i].FieldType == typeof(string)
+                ? found ? value.GetString() : ""
+                : Convert.ChangeType(found ? value.GetDouble() : 0, fields[i].FieldType));
+        }
+        return row;
+    }
+
+    private static uint Id(Enum id) => Convert.ToUInt32(id);
 }
