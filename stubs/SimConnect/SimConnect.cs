@@ -82,6 +82,8 @@ public sealed class SimConnect : IDisposable
     private readonly ConcurrentQueue<Action<JsonElement>> replies = new();
     private readonly Dictionary<uint, List<string>> dataDefinitions = [];
     private readonly Dictionary<uint, Type> dataStructs = [];
+    private readonly Dictionary<uint, List<string>> facilityDefinitions = [];
+    private readonly Dictionary<SIMCONNECT_FACILITY_DATA_TYPE, Type> facilityStructs = [];
     private readonly Dictionary<string, uint> systemEvents = [];
     private bool flowSubscribed;
     private int eventsSeen;
@@ -98,9 +100,10 @@ public sealed class SimConnect : IDisposable
 
     public void RegisterDataDefineStruct<T>(Enum defineId) => dataStructs[Id(defineId)] = typeof(T);
 
-    public void AddToFacilityDefinition(Enum defineId, string fieldName) { }
+    public void AddToFacilityDefinition(Enum defineId, string fieldName) =>
+        (facilityDefinitions.TryGetValue(Id(defineId), out var entries) ? entries : facilityDefinitions[Id(defineId)] = []).Add(fieldName);
 
-    public void RegisterFacilityDataDefineStruct<T>(SIMCONNECT_FACILITY_DATA_TYPE type) { }
+    public void RegisterFacilityDataDefineStruct<T>(SIMCONNECT_FACILITY_DATA_TYPE type) => facilityStructs[type] = typeof(T);
 
     /// <summary>
     /// Answers with the definition's struct filled from "simvars"; no "simvars", no answer.
@@ -132,7 +135,59 @@ public sealed class SimConnect : IDisposable
         });
     }
 
-    public void RequestFacilityData(Enum defineId, Enum requestId, string icao, string region) { }
+    /// <summary>
+    /// Answers with one row for each block of the definition, depth first, filled from
+    /// "facilities"[icao], then with the end of the data; an ICAO that the file lacks gets no answer.
+    /// </summary>
+    public void RequestFacilityData(Enum defineId, Enum requestId, string icao, string region)
+    {
+        var (definition, request) = (Id(defineId), Id(requestId));
+        replies.Enqueue(scenario =>
+        {
+            if (!scenario.TryGetProperty("facilities", out var facilities) || !facilities.TryGetProperty(icao, out var facility))
+                return;
+            var at = 0;
+            SendRows(request, ReadBlock(facilityDefinitions[definition], ref at), facility);
+            OnRecvFacilityDataEnd?.Invoke(this, new() { RequestId = request });
+        });
+    }
+
+    private sealed record Block(string Name, List<string> Fields, List<Block> Children);
+
+    /// <summary>
+    /// Reads the block that opens at entries[at], up to its CLOSE entry, and moves at past it.
+    /// </summary>
+    private static Block ReadBlock(List<string> entries, ref int at)
+    {
+        var block = new Block(entries[at++]["OPEN ".Length..], [], []);
+        while (!entries[at].StartsWith("CLOSE "))
+        {
+            if (entries[at].StartsWith("OPEN ")) block.Children.Add(ReadBlock(entries, ref at));
+            else block.Fields.Add(entries[at++]);
+        }
+        at++;
+        return block;
+    }
+
+    /// <summary>
+    /// A value that is an array gives a row for each element, any other value exactly one row;
+    /// each row is followed by the rows of its child blocks. A block's name ends in its type's name.
+    /// </summary>
+    private void SendRows(uint request, Block block, JsonElement value)
+    {
+        var type = Enum.GetValues<SIMCONNECT_FACILITY_DATA_TYPE>().First(t => block.Name.EndsWith(t.ToString()));
+        foreach (var element in value.ValueKind == JsonValueKind.Array ? value.EnumerateArray().ToList() : [value])
+        {
+            OnRecvFacilityData?.Invoke(this, new()
+            {
+                UserRequestId = request,
+                Type = (uint)type,
+                Data = [Fill(facilityStructs[type], block.Fields, element)],
+            });
+            foreach (var child in block.Children)
+                SendRows(request, child, element.ValueKind == JsonValueKind.Object && element.TryGetProperty(child.Name, out var childValue) ? childValue : default);
+        }
+    }
 
     public void SubscribeToSystemEvent(Enum eventId, string systemEventName) => systemEvents[systemEventName] = Id(eventId);
 

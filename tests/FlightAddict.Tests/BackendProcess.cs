@@ -82,6 +82,16 @@ internal sealed class BackendProcess : IAsyncDisposable
         return All(type)[count - 1];
     }
 
+    /// <summary>
+    /// Waits for the airportFacilityResult of this request and returns it.
+    /// </summary>
+    public async Task<JsonElement> ResultAsync(string requestId, double seconds = 5)
+    {
+        bool Answers(JsonElement result) => result.GetProperty("requestId").GetString() == requestId;
+        await Until(() => All("airportFacilityResult").Any(Answers), seconds);
+        return All("airportFacilityResult").First(Answers);
+    }
+
     public Task WaitOutputAsync(string text, double seconds = 5) => Until(() => Output.Contains(text), seconds);
 
     /// <summary>

@@ -130,4 +130,64 @@ public sealed class SimulatorTests : IAsyncLifetime
         scenario.Write();
         await backend.WaitAsync("simConnected", connects + 1);
     }
+
+    private Task Lookup(string type, string icao, string requestId) =>
+        backend.SendAsync($$"""{"type":"{{type}}","icao":"{{icao}}","requestId":"{{requestId}}"}""");
+
+    [Fact]
+    public async Task LooksUpAnAirport()
+    {
+        await Lookup("airportFacilityRequest", "ksea", "a1");
+        var airport = await backend.ResultAsync("a1");
+        Assert.True(airport.GetProperty("found").GetBoolean());
+        Assert.Equal("Seattle-Tacoma Intl", airport.GetProperty("name").GetString());
+        Assert.Equal("Seattle, WA", airport.GetProperty("cityState").GetString());
+        Assert.Equal("United States", airport.GetProperty("country").GetString());
+        Assert.Equal(131.4, airport.GetProperty("altitudeMeters").GetDouble());
+        Assert.Equal(JsonValueKind.Null, airport.GetProperty("transitionLevelMeters").ValueKind);
+        Assert.Equal(5486.4, airport.GetProperty("transitionAltitudeMeters").GetDouble(), 0.01);
+        Assert.True(airport.GetProperty("hasOperationalRunway").GetBoolean());
+        var runway = Assert.Single(airport.GetProperty("runways").EnumerateArray());
+        Assert.Equal("Asphalt", runway.GetProperty("surface").GetString());
+        Assert.Equal(3627, runway.GetProperty("lengthMeters").GetDouble());
+        var (primary, secondary) = (runway.GetProperty("primary"), runway.GetProperty("secondary"));
+        Assert.Equal(["L", "ALSF-2", "PAPI 4 / PAPI 2"], new[] { "designator", "approachLights", "vasi" }.Select(p => primary.GetProperty(p).GetString()));
+        Assert.Equal(["R", "MALSR", "PAPI 4 / None"], new[] { "designator", "approachLights", "vasi" }.Select(p => secondary.GetProperty(p).GetString()));
+        var approach = Assert.Single(airport.GetProperty("approaches").EnumerateArray());
+        Assert.Equal("ILS", approach.GetProperty("type").GetString());
+
+        await Lookup("airportFacilityRequest", "KBFI", "a2");
+        var other = await backend.ResultAsync("a2");
+        Assert.Equal("Boeing Field", other.GetProperty("name").GetString());
+        Assert.False(other.GetProperty("hasOperationalRunway").GetBoolean());
+    }
+
+    [Fact]
+    public async Task RejectsInvalidOrConcurrentLookupsAndTimesOutAnUnknownAirport()
+    {
+        await Lookup("airportFacilityRequest", "", "blank");
+        await Lookup("airportFacilityRequest", "ABCDEFGHI", "long");
+        Assert.Equal("unavailable", (await backend.ResultAsync("blank")).GetProperty("reason").GetString());
+        Assert.Equal("unavailable", (await backend.ResultAsync("long")).GetProperty("reason").GetString());
+
+        var started = DateTime.UtcNow;
+        await Lookup("airportFacilityRequest", "ZZZZ", "unknown");
+        await Lookup("airportFacilityRequest", "KSEA", "second");
+        Assert.Equal("busy", (await backend.ResultAsync("second")).GetProperty("reason").GetString());
+        Assert.Equal("timeout", (await backend.ResultAsync("unknown", 50)).GetProperty("reason").GetString());
+        Assert.True(DateTime.UtcNow - started > TimeSpan.FromSeconds(44));
+    }
+
+    [Fact]
+    public async Task ScansAirportsAtOnce()
+    {
+        var started = DateTime.UtcNow;
+        await Lookup("airportFacilityScanRequest", "KSEA", "s1");
+        await Lookup("airportFacilityScanRequest", "KBFI", "s2");
+        await Lookup("airportFacilityScanRequest", "ZZZZ", "s3");
+        Assert.Equal("Seattle-Tacoma Intl", (await backend.ResultAsync("s1")).GetProperty("name").GetString());
+        Assert.Equal("Boeing Field", (await backend.ResultAsync("s2")).GetProperty("name").GetString());
+        Assert.Equal("not-found", (await backend.ResultAsync("s3")).GetProperty("reason").GetString());
+        Assert.True(DateTime.UtcNow - started > TimeSpan.FromSeconds(1.5));
+    }
 }
