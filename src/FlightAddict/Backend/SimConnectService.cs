@@ -1,4 +1,3 @@
-using Fleck;
 using FlightAddict.Backend.Models;
 using Microsoft.FlightSimulator.SimConnect;
 using System.Collections.Generic;
@@ -412,7 +411,7 @@ public class SimConnectService : IDisposable
             lock (scanAirportFacilitiesLock) scanAirportFacilities.TryGetValue(data.UserRequestId, out pending);
         if (pending == null) return;
         // A malformed record is logged and skipped so the rest of the airport still completes.
-        try { pending.Add((SIMCONNECT_FACILITY_DATA_TYPE)data.Type, ((object[])data.Data)[0]); }
+        try { pending.Add((SIMCONNECT_FACILITY_DATA_TYPE)data.Type, data.Data[0]); }
         catch (Exception ex) { Console.WriteLine($"[Facilities] data-error icao={pending.Icao} type={data.Type} error={ex.Message}"); }
     }
 
@@ -436,7 +435,7 @@ public class SimConnectService : IDisposable
     private void OnSimData(SimConnect sender, SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE data)
     {
         // Only replies to the flight request (id 0) count as telemetry and reset the stall timer.
-        if (((SIMCONNECT_RECV_SIMOBJECT_DATA)data).dwRequestID != 0) return;
+        if (data.dwRequestID != 0) return;
         lastTelemetryTick = Stopwatch.GetTimestamp();
         var fd = (FlightData)data.dwData[0];
         Telemetry.Receive();
