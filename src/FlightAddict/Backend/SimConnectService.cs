@@ -405,7 +405,7 @@ public class SimConnectService : IDisposable
     {
         AirportFacilityCollector? pending = null;
         // Request id 3 is the single-slot lookup; any other id is looked up among the scans.
-        if (data.UserRequestId == 3)
+        if (data.UserRequestId == (uint)REQ.AIRPORT_FACILITY)
             pending = pendingAirportFacility;
         else
             lock (scanAirportFacilitiesLock) scanAirportFacilities.TryGetValue(data.UserRequestId, out pending);
@@ -419,7 +419,7 @@ public class SimConnectService : IDisposable
     {
         AirportFacilityCollector? pending = null;
         // The end message completes and clears the lookup, freeing the slot for the next request.
-        if (data.RequestId == 3)
+        if (data.RequestId == (uint)REQ.AIRPORT_FACILITY)
         {
             pending = pendingAirportFacility; pendingAirportFacility = null;
         }
@@ -435,7 +435,7 @@ public class SimConnectService : IDisposable
     private void OnSimData(SimConnect sender, SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE data)
     {
         // Only replies to the flight request (id 0) count as telemetry and reset the stall timer.
-        if (data.dwRequestID != 0) return;
+        if (data.dwRequestID != (uint)REQ.FLIGHT) return;
         lastTelemetryTick = Stopwatch.GetTimestamp();
         var fd = (FlightData)data.dwData[0];
         Telemetry.Receive();
