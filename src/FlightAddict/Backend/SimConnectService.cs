@@ -309,7 +309,7 @@ public class SimConnectService : IDisposable
                 return;
             }
             // The collector gets no timeout argument here, unlike scans which get two seconds.
-            var pending = new AirportFacilityCollector(clientRequestId, icao.Trim().ToUpperInvariant(), null);
+            var pending = new AirportFacilityCollector(clientRequestId, icao.Trim().ToUpperInvariant());
             pendingAirportFacility = pending;
             try
             {
